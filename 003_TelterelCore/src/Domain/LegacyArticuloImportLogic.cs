@@ -18,6 +18,9 @@ public sealed record LegacyArticuloIncoming(
     string Proveedor,
     string Hash);
 
+/// <summary>
+/// Fila existente en el catálogo artículos al aplicar política pvp = último legacy (migración V1).
+/// </summary>
 public sealed record LegacyArticuloExistente(
     int Id,
     int? LegacyCint,

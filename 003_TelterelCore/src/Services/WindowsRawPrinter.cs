@@ -102,7 +102,7 @@ public static class WindowsRawPrinter
 
         // In Auto mode both paths run one after another regardless of the RAW outcome, so a
         // printer that accepts both receives two test prints.
-        if (mode is TelterelPrinterMode.Auto or TelterelPrinterMode.Thermal)
+        if (mode is TelterelPrinterMode.Auto or TelterelPrinterMode.Raw)
         {
             try
             {
