@@ -29,7 +29,7 @@ public sealed class ConsolidadorAnnouncer : BackgroundService
         }
 
         using var client = new UdpClient { EnableBroadcast = true };
-        var endpoint = new IPEndPoint(IPAddress.Broadcast, DiscoveryPort);
+        var endpoint = new IPEndPoint(IPAddress.Parse(_options.Value.DireccionAnuncio), DiscoveryPort);
         var announceHost = ResolveAnnounceableHost(_options.Value.ConsolidadorHost);
         var payload = Encoding.UTF8.GetBytes($"TELTEREL|v1|{_options.Value.CajaId}|{announceHost}");
 

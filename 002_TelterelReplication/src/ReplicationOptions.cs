@@ -10,6 +10,9 @@ public sealed class CajaReplicationOptions
 
     /// <summary>Base URL del consolidador (ej. http://servidor:7071) desde un satélite.</summary>
     public string? ConsolidadorHost { get; set; } = "http://localhost:7071";
+
+    /// <summary>Dirección a la que el consolidador envía su anuncio UDP (Caja:DireccionAnuncio).</summary>
+    public string DireccionAnuncio { get; set; } = "255.255.255.255";
 }
 
 public sealed class ReplicationOptions
