@@ -593,7 +593,7 @@ public partial class MainWindow : Window
         {
             var config = await store.GetAllConfigAsync();
             config.TryGetValue("impresora.modo", out var modo);
-            return TelterelPrinterModeParser.Parse(modo) != Core.Printing.PrinterRuntimeMode.Simulacion;
+            return TelterelPrinterModeParser.Parse(modo) != TelterelPrinterMode.Fake;
         }
         catch
         {

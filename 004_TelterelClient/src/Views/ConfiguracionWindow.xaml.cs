@@ -384,7 +384,7 @@ public partial class ConfiguracionWindow : Window
         {
             TelterelPrinterMode.Raw => "Auto",
             TelterelPrinterMode.Auto => "Auto",
-            TelterelPrinterMode.Drawing => "Gdi",
+            TelterelPrinterMode.Gdi => "Gdi",
             _ => "Fake"
         };
 
