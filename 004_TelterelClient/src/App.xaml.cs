@@ -5,6 +5,7 @@
  * the selling screen. On exit it stops the server it started and the host.
  */
 using System.Windows;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
@@ -31,6 +32,7 @@ public partial class App : Application
             {
                 services.Configure<DatabaseOptions>(ctx.Configuration.GetSection("Database"));
                 services.Configure<CajaOptions>(ctx.Configuration.GetSection("Caja"));
+                ctx.Configuration.GetSection("Caja").Bind(replicacion);
                 services.AddTelterelCore();
                 services.AddTelterelReplication();
                 services.AddSingleton(replicacion);

@@ -20,7 +20,7 @@ public sealed class ReplicationConfigSyncTests
         {
             [TelterelConfigKeys.CajaId] = "3",
             [TelterelConfigKeys.CajaEsConsolidador] = "TRUE",
-            [TelterelConfigKeys.RedConsolidadorHost] = " http://10.0.0.5:7071 ",
+            [TelterelConfigKeys.RedConsolidadorHost] = " http://servidor-caja:7071 ",
         });
         var opciones = new CajaReplicationOptions();
 
@@ -28,7 +28,7 @@ public sealed class ReplicationConfigSyncTests
 
         Assert.Equal(3, opciones.CajaId);
         Assert.True(opciones.EsConsolidador);
-        Assert.Equal("http://10.0.0.5:7071", opciones.ConsolidadorHost);
+        Assert.Equal("http://servidor-caja:7071", opciones.ConsolidadorHost);
     }
 
     [Fact]

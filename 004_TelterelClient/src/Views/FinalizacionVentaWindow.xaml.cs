@@ -1,7 +1,7 @@
 /*
  * Payment dialog for closing a sale: shows the total, takes the amount handed over and shows the
- * change as it is typed. Confirmar accepts a blank amount (Entregado null) or one that covers the
- * total, and sets Confirmado and DialogResult; Cancelar or Escape closes without confirming.
+ * change as it is typed. Confirmar accepts a blank amount (Entregado null) or any readable amount,
+ * and sets Confirmado and DialogResult; Cancelar or Escape closes without confirming.
  */
 using System.Globalization;
 using System.Windows;
@@ -50,9 +50,9 @@ public partial class FinalizacionVentaWindow : Window
 
     private void Confirmar_Click(object sender, RoutedEventArgs e)
     {
-        if (!TryLeerEntregado(out var entregado) || entregado < total)
+        if (!TryLeerEntregado(out var entregado))
         {
-            MessageBox.Show("Importe entregado inválido o menor que el total.", "Telterel", MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show("Importe entregado inválido.", "Telterel", MessageBoxButton.OK, MessageBoxImage.Warning);
             EntregadoInput.Focus();
             return;
         }
