@@ -146,6 +146,9 @@ internal sealed class ImportadorLegacy(SqliteConnectionFactory factory, Action<I
             .GroupBy(l => l.NumTicket)
             .ToList();
 
+        // actualizado_en is the import time, so the consolidator serves these tickets past the
+        // satellites' watermarks however old their sale date is.
+        var ahora = TelterelUtcTimestamp.UtcNowText();
         var procesados = 0;
         foreach (var ticket in tickets)
         {
@@ -156,7 +159,7 @@ internal sealed class ImportadorLegacy(SqliteConnectionFactory factory, Action<I
             var ticketId = await connection.ExecuteScalarAsync<long>(new CommandDefinition(
                 """
                 INSERT INTO ticket(numero, caja_id, secuencia_local, etiqueta, fecha_hora, total, origen, estado, actualizado_en)
-                VALUES (@numero, @cajaId, @numero, @etiqueta, @fechaHora, @total, 'legacy', 'emitido', @fechaHora);
+                VALUES (@numero, @cajaId, @numero, @etiqueta, @fechaHora, @total, 'legacy', 'emitido', @ahora);
                 SELECT last_insert_rowid();
                 """,
                 new
@@ -165,6 +168,7 @@ internal sealed class ImportadorLegacy(SqliteConnectionFactory factory, Action<I
                     cajaId = TicketEtiqueta.LegacyCajaId,
                     etiqueta = TicketEtiqueta.Formatear(TicketEtiqueta.LegacyCajaId, ticket.Key),
                     fechaHora,
+                    ahora,
                     total = ticket.Sum(l => TicketCalculadora.TotalLinea(l.Cantidad, l.Precio)),
                 }, tx, cancellationToken: ct));
 
