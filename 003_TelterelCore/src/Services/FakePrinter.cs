@@ -1,6 +1,6 @@
 /*
- * Simulated printer: writes the ticket text to the log instead of a device, so a till without a
- * printer, or any machine that is not Windows, still completes its print jobs.
+ * Simulated printer: writes the ticket text to the log instead of a device, so a till in simulation
+ * mode completes its print jobs on any system.
  */
 using Microsoft.Extensions.Logging;
 
