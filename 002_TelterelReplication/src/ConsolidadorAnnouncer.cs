@@ -64,7 +64,8 @@ public sealed class ConsolidadorAnnouncer : BackgroundService
         }
 
         var ip = GetLocalIPv4();
-        return ip is not null ? $"http://{ip}:{DiscoveryPort}" : (host.Length == 0 ? $"http://localhost:{DiscoveryPort}" : host);
+        var port = Uri.TryCreate(host, UriKind.Absolute, out var uri) ? uri.Port : DiscoveryPort;
+        return ip is not null ? $"http://{ip}:{port}" : (host.Length == 0 ? $"http://localhost:{DiscoveryPort}" : host);
     }
 
     private static string? GetLocalIPv4()

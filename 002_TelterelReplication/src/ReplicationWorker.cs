@@ -131,8 +131,13 @@ public sealed class ReplicationWorker : BackgroundService
     private async Task<ReplicationTickResult> TickAsync(CancellationToken ct)
     {
         var cajaId = _runtimeState.CajaId;
-        var host = _discovery.GetDiscoveredHost()
-            ?? _cajaOptions.Value.ConsolidadorHost
+        // A saved host on the LAN is used as is; a UDP announcement, which any device can send,
+        // only stands in for an unset or loopback host.
+        var configurado = _cajaOptions.Value.ConsolidadorHost;
+        var host = (Uri.TryCreate(configurado, UriKind.Absolute, out var uri) && !uri.IsLoopback
+                ? null
+                : _discovery.GetDiscoveredHost())
+            ?? configurado
             ?? throw new InvalidOperationException("Sin host de consolidador (UDP ni config).");
 
         _runtimeState.UltimoHostUsado = host;

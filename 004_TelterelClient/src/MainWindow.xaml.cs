@@ -37,6 +37,11 @@ public partial class MainWindow : Window
     /// A dispatcher timer, so its ticks run on the UI thread and can set text blocks directly.
     /// </summary>
     private readonly System.Windows.Threading.DispatcherTimer healthTimer;
+    /// <summary>
+    /// Set while a sale is being closed, so a second F12 or Enter before the save ends does not
+    /// save the same lines again.
+    /// </summary>
+    private bool cerrandoVenta;
 
     public MainWindow()
     {
@@ -515,27 +520,40 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task CerrarVentaAsync()
     {
-        if (lineas.Count == 0)
-        {
-            MessageBox.Show("No hay líneas cargadas.", "Telterel", MessageBoxButton.OK, MessageBoxImage.Information);
-            return;
-        }
-
-        if (VentaRapidaCheck.IsChecked == true)
-        {
-            await SubmitTicketAsync(null, ImprimirTicketCheck.IsChecked == true);
-            return;
-        }
-
-        var total = lineas.Sum(x => x.Total);
-        var ventana = new FinalizacionVentaWindow(total) { Owner = this };
-        if (ventana.ShowDialog() != true ||
-            !ventana.Confirmado)
+        if (cerrandoVenta)
         {
             return;
         }
 
-        await SubmitTicketAsync(ventana.Entregado, true);
+        cerrandoVenta = true;
+        try
+        {
+            if (lineas.Count == 0)
+            {
+                MessageBox.Show("No hay líneas cargadas.", "Telterel", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+
+            if (VentaRapidaCheck.IsChecked == true)
+            {
+                await SubmitTicketAsync(null, ImprimirTicketCheck.IsChecked == true);
+                return;
+            }
+
+            var total = lineas.Sum(x => x.Total);
+            var ventana = new FinalizacionVentaWindow(total) { Owner = this };
+            if (ventana.ShowDialog() != true ||
+                !ventana.Confirmado)
+            {
+                return;
+            }
+
+            await SubmitTicketAsync(ventana.Entregado, true);
+        }
+        finally
+        {
+            cerrandoVenta = false;
+        }
     }
 
     /// <summary>

@@ -60,7 +60,7 @@ public class CoreRulesTests
         var editado = existente with { OrigenCajaId = 2, ActualizadoEn = "2026-01-02T12:00:00.0000000Z" };
         var conflicto = LegacyArticuloImportLogic.EvaluarActualizacion(editado, incoming, ultimoImport, ahora);
         Assert.Equal(ImportPrecioResolucion.Conflicto, conflicto.ResolucionPrecio);
-        Assert.Equal((10d, 10d), (conflicto.PvpFinal, conflicto.PvpLegacyUltimoFinal));
+        Assert.Equal((10d, 12d), (conflicto.PvpFinal, conflicto.PvpLegacyUltimoFinal));
         Assert.Equal(new PrecioImportConflictoDto(5, 7, "Yerba", 10, 12), conflicto.Conflicto);
 
         // The same legacy price with a new hash rewrites the row but keeps the local price.
@@ -113,6 +113,13 @@ public class CoreRulesTests
 
         Assert.Equal("OK\n", WindowsRawPrinter.ExtractPrintableText(conCorte));
         Assert.Equal("A\nB\n", WindowsRawPrinter.ExtractPrintableText([0x1B, 0x61, 1, (byte)'A', 13, 10, 0xC3, (byte)'B', 13, 0x1B]));
+    }
+
+    [Fact]
+    public void PrinterSelfTestReport_RecommendsTheModeThatPrinted()
+    {
+        Assert.EndsWith("Elegí «Impresora común / por driver».", new PrinterSelfTestReport { GdiSucceeded = true }.ToSummaryText());
+        Assert.Contains("Térmica OK", new PrinterSelfTestReport { RawSucceeded = true }.ToSummaryText());
     }
 
     [Fact]

@@ -101,6 +101,10 @@ public sealed class LegacyImportTests
         Assert.Equal((1, 1, 1), (resultado.ArticulosActualizados, resultado.ArticulosSinCambios, resultado.ConflictosPrecio));
         Assert.Equal(new PrecioImportConflictoDto(agua.Id, 1, "Agua 1L", 0.9, 1.0), Assert.Single(resultado.Conflictos));
         Assert.Equal(0.9, (await operaciones.GetArticuloByCodigoAsync("8410001"))!.Pvp);
+
+        // Importing the same legacy price again keeps the local edit.
+        await ImportarAsync(host.Folder, host.DbPath);
+        Assert.Equal(0.9, (await operaciones.GetArticuloByCodigoAsync("8410001"))!.Pvp);
     }
 
     [Fact]

@@ -61,6 +61,12 @@ public class ReplicationServiceTests
         var despues = await repl.CollectLocalChangesAsync(1, wmArt, wmTick);
         Assert.Empty(despues.Articulos);
         Assert.Empty(despues.Tickets);
+
+        // A batch cut inside 501 rows of one timestamp would lose the rest past the new watermark.
+        await using (var connection = destino.Get<SqliteConnectionFactory>().Create())
+            await connection.ExecuteAsync("INSERT INTO articulo(codigo_barras, descripcion, pvp, activo, actualizado_en, origen_caja_id) VALUES (@c, 'X', 1, 1, '2027-01-01T00:00:00.0000000Z', 3);",
+                Enumerable.Range(0, 501).Select(i => new { c = $"M{i}" }));
+        Assert.Equal(501, (await recibe.QueryRemoteChangesAsync(1, sinPropios.Articulos[0].ActualizadoEn, null)).Articulos.Count);
     }
 
     [Fact]

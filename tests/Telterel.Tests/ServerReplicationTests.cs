@@ -98,6 +98,7 @@ public sealed class ServerReplicationTests
             for (var i = 0; i < 50 && discovery.GetDiscoveredHost() is null; i++)
                 await Task.Delay(100);
             Assert.Equal(ConsolidadorAnnouncer.ResolveAnnounceableHost("http://localhost:7071"), discovery.GetDiscoveredHost());
+            Assert.EndsWith(":5000", ConsolidadorAnnouncer.ResolveAnnounceableHost("http://localhost:5000"));
         }
         finally
         {

@@ -83,8 +83,8 @@ public static class LegacyArticuloImportLogic
         }
 
         // Example: last synced legacy price 10, incoming 12, and a local edit after the last
-        // import give Conflicto. Pvp and the synced value 10 stay, so the next import still sees a
-        // legacy change. With the origin now 0, it resolves as Aplicar while the origin stays 0.
+        // import give Conflicto. Pvp stays and 12 is recorded as the legacy price seen, so the next
+        // import of 12, which no longer sees the edit with the origin now 0, leaves the price alone.
         return resolucion switch
         {
             ImportPrecioResolucion.NoTocar => new LegacyArticuloImportEvaluacion(
@@ -109,7 +109,7 @@ public static class LegacyArticuloImportLogic
                 DebeActualizar: true,
                 ResolucionPrecio: resolucion,
                 PvpFinal: existing.Pvp,
-                PvpLegacyUltimoFinal: existing.PvpLegacyUltimo ?? incoming.Pvp,
+                PvpLegacyUltimoFinal: incoming.Pvp,
                 ActualizadoEnFinal: importTimestampUtc,
                 OrigenCajaIdFinal: 0,
                 Conflicto: new Telterel.Shared.Dtos.PrecioImportConflictoDto(

@@ -37,8 +37,9 @@ public sealed class PrinterSelfTestReport
             $"5. Corte de papel: {CutMessage ?? (RawSucceeded ? "incluido en RAW" : "no probado")}"
         };
 
-        // Any RAW success leads to the thermal recommendation, whatever the driver result was.
-        if (GdiSucceeded && !RawSucceeded)
+        // Both paths printing offers either mode; RAW alone recommends thermal and the driver alone
+        // the driver mode.
+        if (GdiSucceeded && RawSucceeded)
         {
             lines.Add("Resumen: Conexión OK. Usá «Impresora común / por driver» o «Térmica de tickets».");
         }

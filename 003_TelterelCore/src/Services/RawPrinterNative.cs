@@ -70,7 +70,6 @@ internal static class RawPrinterNative
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     internal struct DocInfo
     {
-        public int Size;
         [MarshalAs(UnmanagedType.LPWStr)]
         public string DocName;
         [MarshalAs(UnmanagedType.LPWStr)]
@@ -78,16 +77,11 @@ internal static class RawPrinterNative
         [MarshalAs(UnmanagedType.LPWStr)]
         public string DataType;
 
-        /// <summary>
-        /// Size must hold the marshalled size of the struct; creating a DocInfo with default
-        /// instead of new leaves Size at zero.
-        /// </summary>
         public DocInfo()
         {
             OutputFile = null;
             DocName = string.Empty;
             DataType = string.Empty;
-            Size = Marshal.SizeOf<DocInfo>();
         }
     }
 

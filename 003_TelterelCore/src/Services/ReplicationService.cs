@@ -111,18 +111,21 @@ public sealed class ReplicationService(SqliteConnectionFactory factory)
     {
         await using var connection = factory.Create();
 
-        // LIMIT 500 with ORDER BY actualizado_en makes this a batch: the greatest timestamp in the
-        // batch becomes the next watermark, and the following call resumes after it.
+        // A rank of at most 500 by actualizado_en makes this a batch: the greatest timestamp in the
+        // batch becomes the next watermark, and the following call resumes after it, so rows that
+        // share the 500th row's timestamp all come in this batch.
         const string sqlArticulos = """
+            SELECT * FROM (
             SELECT legacy_cint AS LegacyCint, codigo_barras AS CodigoBarras, descripcion AS Descripcion,
                    pvp AS Pvp, actualizado_en AS ActualizadoEn, origen_caja_id AS OrigenCajaId,
-                   proveedor AS Proveedor, familia AS Familia, marca AS Marca, pvp_legacy_ultimo AS PvpLegacyUltimo
+                   proveedor AS Proveedor, familia AS Familia, marca AS Marca, pvp_legacy_ultimo AS PvpLegacyUltimo,
+                   RANK() OVER (ORDER BY actualizado_en) AS Rango
             FROM articulo
             WHERE activo = 1
               AND origen_caja_id != @excludeCajaId
-              AND (@wm IS NULL OR actualizado_en > @wm)
-            ORDER BY actualizado_en
-            LIMIT 500;
+              AND (@wm IS NULL OR actualizado_en > @wm))
+            WHERE Rango <= 500
+            ORDER BY ActualizadoEn;
             """;
 
         var articulosRows = await connection.QueryAsync<ArticuloReplicacionRow>(
@@ -132,16 +135,18 @@ public sealed class ReplicationService(SqliteConnectionFactory factory)
 
         var tickets = new List<TicketReplicacionDto>();
         // Unlike the local query, this one does not filter on origen, so receipts of any origin
-        // from other tills are served, also capped at 500.
+        // from other tills are served, also capped at rank 500.
         const string sqlTickets = """
+            SELECT * FROM (
             SELECT numero AS Numero, caja_id AS CajaId, secuencia_local AS SecuenciaLocal, etiqueta AS Etiqueta,
                    fecha_hora AS FechaHora, total AS Total, origen AS Origen, id AS Id,
-                   estado AS Estado, motivo_anulacion AS MotivoAnulacion, actualizado_en AS ActualizadoEn
+                   estado AS Estado, motivo_anulacion AS MotivoAnulacion, actualizado_en AS ActualizadoEn,
+                   RANK() OVER (ORDER BY actualizado_en) AS Rango
             FROM ticket
             WHERE caja_id != @excludeCajaId
-              AND (@wm IS NULL OR actualizado_en > @wm)
-            ORDER BY actualizado_en, caja_id, secuencia_local
-            LIMIT 500;
+              AND (@wm IS NULL OR actualizado_en > @wm))
+            WHERE Rango <= 500
+            ORDER BY ActualizadoEn, CajaId, SecuenciaLocal;
             """;
 
         var ticketRows = await connection.QueryAsync<TicketReplicacionRow>(
@@ -348,14 +353,14 @@ public sealed class ReplicationService(SqliteConnectionFactory factory)
             if (string.Equals(dto.Estado, "anulado", StringComparison.OrdinalIgnoreCase)
                 && string.Equals(existente.Estado, "emitido", StringComparison.OrdinalIgnoreCase))
             {
-                // Repeating estado = 'emitido' in the WHERE keeps the update a no-op if the row
-                // has already changed inside this transaction.
+                // Repeating the 'emitido' test, null still reading as 'emitido', in the WHERE keeps
+                // the update a no-op if the row has already changed inside this transaction.
                 const string updateSql = """
                     UPDATE ticket
                     SET estado = 'anulado',
                         motivo_anulacion = @motivo,
                         actualizado_en = @actualizado
-                    WHERE id = @id AND estado = 'emitido';
+                    WHERE id = @id AND COALESCE(estado, 'emitido') = 'emitido';
                     """;
                 await connection.ExecuteAsync(
                     new CommandDefinition(updateSql,

@@ -225,7 +225,7 @@ public static class WindowsRawPrinter
         try
         {
             // The RAW data type makes the spooler pass the bytes to the printer without driver
-            // rendering; the Size field is set by the DocInfo constructor.
+            // rendering.
             var doc = new RawPrinterNative.DocInfo
             {
                 DocName = documentName,
@@ -420,8 +420,8 @@ public static class WindowsRawPrinter
         try
         {
             // The name is embedded in a WQL string literal after its backslashes and single quotes
-            // are doubled.
-            var query = $"SELECT Name, PrinterStatus, WorkOffline, DetectedErrorState, ExtendedPrinterStatus, Status FROM Win32_Printer WHERE Name = '{printerName.Replace("\\", "\\\\").Replace("'", "''")}'";
+            // are escaped with a backslash.
+            var query = $"SELECT Name, PrinterStatus, WorkOffline, DetectedErrorState, ExtendedPrinterStatus, Status FROM Win32_Printer WHERE Name = '{printerName.Replace("\\", "\\\\").Replace("'", "\\'")}'";
             using var searcher = new ManagementObjectSearcher(query);
             using var results = searcher.Get();
             // Only the first match is read.

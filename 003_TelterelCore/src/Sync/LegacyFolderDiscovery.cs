@@ -28,11 +28,12 @@ public static class LegacyFolderDiscovery
             return Array.Empty<string>();
         }
 
-        // ToList runs inside the try, so an access error anywhere in the recursive walk discards
-        // every match found so far and returns an empty list; other IO errors propagate.
+        // Unreadable subfolders are skipped, so they hide no match found elsewhere; other IO errors
+        // propagate.
         try
         {
-            return Directory.EnumerateFiles(rootFolder, VentasMdbFileName, SearchOption.AllDirectories)
+            return Directory.EnumerateFiles(rootFolder, VentasMdbFileName,
+                    new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                 .OrderByDescending(File.GetLastWriteTimeUtc) // -UTC: sin el tick DST de +1h en hora local.
                 .ToList();
         }

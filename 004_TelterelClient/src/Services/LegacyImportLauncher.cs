@@ -1,9 +1,9 @@
 /*
  * Runs the legacy import in a separate helper executable and reports its progress while waiting.
  * RunImportAsync checks that both the helper and the legacy ventas.mdb exist, clears the previous
- * progress file and starts the helper with the source folder and this till's database path. It
- * then polls the progress file every half second through ImportProgressFiles until the process
- * exits. The outcome comes from the result file the helper writes, and only when that file is
+ * progress and result files and starts the helper with the source folder and this till's database
+ * path. It then polls the progress file every half second through ImportProgressFiles until the
+ * process exits. The outcome comes from the result file the helper writes, and only when that file is
  * absent does the exit code decide which error is thrown.
  */
 using Telterel.Core.Configuration;
@@ -74,13 +74,15 @@ public sealed class LegacyImportLauncher
                 $"No se encontró ventas.mdb en «{selectedFolder}» ni en subcarpetas.");
         }
 
-        // The progress file is removed before launch so the first polls read null instead of
-        // progress left over from an earlier run.
+        // The progress and result files are removed before launch so the polls and the outcome
+        // read nothing left over from an earlier run.
         Directory.CreateDirectory(ImportProgressFiles.ImportDirectory);
         if (File.Exists(ImportProgressFiles.ProgressFilePath))
         {
             File.Delete(ImportProgressFiles.ProgressFilePath);
         }
+
+        File.Delete(ImportProgressFiles.ResultFilePath);
 
         var psi = new ProcessStartInfo
         {
@@ -99,7 +101,8 @@ public sealed class LegacyImportLauncher
             ?? throw new InvalidOperationException("No se pudo iniciar Telterel.Sync.");
 
         // onProgress receives null whenever the progress file is missing or unreadable; cancelling
-        // the token ends the wait by throwing from Task.Delay.
+        // the token kills the helper and ends the wait by throwing from Task.Delay.
+        using var registro = cancellationToken.Register(() => process.Kill(entireProcessTree: true));
         while (!process.HasExited)
         {
             onProgress?.Invoke(ImportProgressFiles.ReadProgress());

@@ -23,6 +23,11 @@ public partial class VerTicketsWindow : Window
     /// exists, and every handler returns early on null.
     /// </summary>
     private TicketResumenDto? actual;
+    /// <summary>
+    /// Navigations wait here one at a time, so each starts from the receipt the previous one left
+    /// on screen and its lines are drawn under their own header.
+    /// </summary>
+    private readonly SemaphoreSlim navegacion = new(1, 1);
 
     public VerTicketsWindow(TelterelLocalService store)
     {
@@ -81,6 +86,7 @@ public partial class VerTicketsWindow : Window
             return;
         }
 
+        await navegacion.WaitAsync();
         try
         {
             // The neighbour is looked up from the current receipt's time, till id and local
@@ -96,6 +102,10 @@ public partial class VerTicketsWindow : Window
         catch (Exception ex)
         {
             MessageBox.Show("No se pudo navegar: " + ex.Message, "Telterel", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+        finally
+        {
+            navegacion.Release();
         }
     }
 
