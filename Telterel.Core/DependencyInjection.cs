@@ -41,7 +41,7 @@ public static class DependencyInjection
         });
 
         services.AddSingleton<SchemaMigrator>();
-        services.AddSingleton<EsposTicketBuilder>();
+        services.AddSingleton<EscPosTicketBuilder>();
         services.AddSingleton<TelterelOperations>();
         services.AddSingleton<ReplicationService>();
         services.AddSingleton<LocalBackupService>();

@@ -1,6 +1,6 @@
 namespace Telterel.Replication;
 
-/// <summary>Hub-and-spoke HTTP (MVP). Cada caja es satélite salvo el consolidador.</summary>
+/// <summary>Hub-and-spoke HTTP. Cada caja es satélite salvo el consolidador.</summary>
 public sealed class CajaReplicationOptions
 {
     public int CajaId { get; set; } = 1;

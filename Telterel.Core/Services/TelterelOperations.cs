@@ -12,7 +12,7 @@ using Telterel.Shared.Dtos;
 
 namespace Telterel.Core.Services;
 
-public sealed class TelterelOperations(SqliteConnectionFactory factory, EsposTicketBuilder ticketBuilder)
+public sealed class TelterelOperations(SqliteConnectionFactory factory, EscPosTicketBuilder ticketBuilder)
 {
     private const string ArticuloColumns = """
         id AS Id, codigo_barras AS CodigoBarras, descripcion AS Descripcion, pvp AS Pvp, activo AS Activo,

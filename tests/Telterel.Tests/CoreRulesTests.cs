@@ -84,10 +84,10 @@ public class CoreRulesTests
     }
 
     [Fact]
-    public void EsposTicketBuilder_TextAndBytesFollowThePrintOptions()
+    public void EscPosTicketBuilder_TextAndBytesFollowThePrintOptions()
     {
         var lineas = new[] { new TicketLineaCrearDto(1, "1", "Pan", 2, 1.5), new TicketLineaCrearDto(null, null!, null!, 1, 3) };
-        var builder = new EsposTicketBuilder();
+        var builder = new EscPosTicketBuilder();
         var total = TicketCalculadora.TotalTicket(lineas);
         Assert.Equal(6, total);
 

@@ -9,9 +9,9 @@ using Telterel.Shared.Dtos;
 namespace Telterel.Core.Domain;
 
 /// <summary>
-/// Placeholder de builder ESC/POS para Fase 2 técnica.
+/// Builder de tickets ESC/POS.
 /// </summary>
-public sealed class EsposTicketBuilder
+public sealed class EscPosTicketBuilder
 {
     /// <summary>
     /// Lines are joined with LF and a final LF is added, e.g. three lines A, B and C become
@@ -62,7 +62,7 @@ public sealed class EsposTicketBuilder
         TicketPrintOptions? printOptions = null)
     {
         var options = printOptions ?? TicketPrintOptions.Default;
-        var payload = new System.Collections.Generic.List<byte>();
+        var payload = new List<byte>();
         payload.AddRange(new byte[] { 0x1B, 0x40 }); // init
         // ASCII encoding turns any non-ASCII character, such as an accented letter, into a
         // question mark.
