@@ -1,5 +1,4 @@
 using Telterel.Core.Services;
-using Telterel.Replication;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;

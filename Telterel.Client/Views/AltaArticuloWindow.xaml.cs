@@ -103,7 +103,7 @@ public partial class AltaArticuloWindow : Window
         // A blank barcode, supplier or family is sent as null and the other text is trimmed, while
         // the last argument is always null.
         var dto = new ArticuloUpsertDto(
-            string.IsNullOrWhiteSpace(CodigoInput.Text) ? null : CodigoInput.Text.Trim(),
+            NullIfEmpty(CodigoInput.Text),
             concepto,
             pvp,
             NullIfEmpty(ProveedorInput.Text),

@@ -135,15 +135,15 @@ public partial class VerTicketsWindow : Window
         }
 
         // Cancelling the reason dialog aborts the void; an empty or blank reason is sent as null.
-        var pidio = new TextoInputDialog("Motivo de anulación", "Motivo (opcional):", "") { Owner = this };
-        if (pidio.ShowDialog() != true)
+        var motivoDialog = new TextoInputDialog("Motivo de anulación", "Motivo (opcional):", "") { Owner = this };
+        if (motivoDialog.ShowDialog() != true)
         {
             return;
         }
 
         try
         {
-            var ok = await store.AnularTicketAsync(actual.Id, string.IsNullOrWhiteSpace(pidio.Valor) ? null : pidio.Valor);
+            var ok = await store.AnularTicketAsync(actual.Id, string.IsNullOrWhiteSpace(motivoDialog.Valor) ? null : motivoDialog.Valor);
             // The store reports false instead of throwing when the void does not apply, so the
             // display is left as it was.
             if (!ok)

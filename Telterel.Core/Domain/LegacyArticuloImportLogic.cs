@@ -6,6 +6,8 @@
  * import time and resets the origin to 0; outcomes differ only in which price survives and whether
  * a conflict record is produced.
  */
+using Telterel.Shared.Dtos;
+
 namespace Telterel.Core.Domain;
 
 public sealed record LegacyArticuloIncoming(
@@ -19,7 +21,7 @@ public sealed record LegacyArticuloIncoming(
     string Hash);
 
 /// <summary>
-/// Fila existente en el catálogo artículos al aplicar política pvp = último legacy (migración V1).
+/// Fila existente en el catálogo artículos al aplicar política pvp = último legacy.
 /// </summary>
 public sealed record LegacyArticuloExistente(
     int Id,
@@ -42,7 +44,7 @@ public sealed record LegacyArticuloImportEvaluacion(
     double PvpLegacyUltimoFinal,
     string ActualizadoEnFinal,
     int OrigenCajaIdFinal,
-    Telterel.Shared.Dtos.PrecioImportConflictoDto? Conflicto);
+    PrecioImportConflictoDto? Conflicto);
 
 public static class LegacyArticuloImportLogic
 {
@@ -93,7 +95,7 @@ public static class LegacyArticuloImportLogic
                 PvpFinal: existing.Pvp,
                 PvpLegacyUltimoFinal: existing.PvpLegacyUltimo ?? incoming.Pvp,
                 ActualizadoEnFinal: importTimestampUtc,
-                OrigenCajaIdFinal: 0,
+                OrigenCajaIdFinal: TicketEtiqueta.LegacyCajaId,
                 Conflicto: null),
 
             ImportPrecioResolucion.Aplicar => new LegacyArticuloImportEvaluacion(
@@ -102,7 +104,7 @@ public static class LegacyArticuloImportLogic
                 PvpFinal: incoming.Pvp,
                 PvpLegacyUltimoFinal: incoming.Pvp,
                 ActualizadoEnFinal: importTimestampUtc,
-                OrigenCajaIdFinal: 0,
+                OrigenCajaIdFinal: TicketEtiqueta.LegacyCajaId,
                 Conflicto: null),
 
             ImportPrecioResolucion.Conflicto => new LegacyArticuloImportEvaluacion(
@@ -111,8 +113,8 @@ public static class LegacyArticuloImportLogic
                 PvpFinal: existing.Pvp,
                 PvpLegacyUltimoFinal: incoming.Pvp,
                 ActualizadoEnFinal: importTimestampUtc,
-                OrigenCajaIdFinal: 0,
-                Conflicto: new Telterel.Shared.Dtos.PrecioImportConflictoDto(
+                OrigenCajaIdFinal: TicketEtiqueta.LegacyCajaId,
+                Conflicto: new PrecioImportConflictoDto(
                     existing.Id,
                     incoming.LegacyCint,
                     existing.Descripcion,

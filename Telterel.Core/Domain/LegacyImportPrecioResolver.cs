@@ -12,14 +12,14 @@ public static class LegacyImportPrecioResolver
     /// </summary>
     private const double Epsilon = 0.0001;
 
-    public static bool PreciosIguales(double a, double? b)
+    public static bool PreciosIguales(double pvpLegacy, double? pvpLegacyUltimo)
     {
         // No synced legacy price yet is treated as equal, which makes a first import resolve as
         // NoTocar.
-        if (b is null)
+        if (pvpLegacyUltimo is null)
             return true;
 
-        return Math.Abs(a - b.Value) < Epsilon;
+        return Math.Abs(pvpLegacy - pvpLegacyUltimo.Value) < Epsilon;
     }
 
     public static bool FueEditadoEnTelterelDesdeUltimoImport(

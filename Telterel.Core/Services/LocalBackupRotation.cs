@@ -62,9 +62,8 @@ public static class LocalBackupRotation
             return null;
         }
 
-        var files = Directory.GetFiles(directory, "*.db")
-            .OrderByDescending(f => f, StringComparer.OrdinalIgnoreCase);
-
-        return files.FirstOrDefault();
+        return Directory.GetFiles(directory, "*.db")
+            .OrderByDescending(f => f, StringComparer.OrdinalIgnoreCase)
+            .FirstOrDefault();
     }
 }

@@ -8,7 +8,6 @@
  * turn voided. Each public method opens its own connection from the factory, so the methods share
  * no state except the database.
  */
-using System.Data.Common;
 using Dapper;
 using Telterel.Core.Data;
 using Telterel.Core.Domain;
@@ -178,13 +177,12 @@ public sealed class ReplicationService(SqliteConnectionFactory factory)
         await using var connection = factory.Create();
         await using var tx = await connection.BeginTransactionAsync(ct);
 
-        // The casts assume the factory returns a SqliteConnection, and they are needed because the
-        // private upserts take Sqlite types.
+        // The cast is needed because the private upserts take Sqlite types.
         foreach (var a in cambios.Articulos)
-            await UpsertArticuloReplicadoAsync((SqliteConnection)connection, (SqliteTransaction)tx, a, ct);
+            await UpsertArticuloReplicadoAsync(connection, (SqliteTransaction)tx, a, ct);
 
         foreach (var t in cambios.Tickets)
-            await UpsertTicketReplicadoAsync((SqliteConnection)connection, (SqliteTransaction)tx, t, ct);
+            await UpsertTicketReplicadoAsync(connection, (SqliteTransaction)tx, t, ct);
 
         await tx.CommitAsync(ct);
     }
@@ -450,7 +448,7 @@ public sealed class ReplicationService(SqliteConnectionFactory factory)
         /// instead of throwing.
         /// </summary>
         public ArticuloReplicacionDto ToDto() => new(
-            LegacyCint.HasValue ? (int?)LegacyCint.Value : null,
+            (int?)LegacyCint,
             CodigoBarras,
             Descripcion,
             Pvp,

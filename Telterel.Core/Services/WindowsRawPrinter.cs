@@ -281,10 +281,10 @@ public static class WindowsRawPrinter
 
         // StandardPrintController prints without the progress dialog that the default print
         // controller shows.
-        using var doc = new System.Drawing.Printing.PrintDocument
+        using var doc = new PrintDocument
         {
             DocumentName = documentName,
-            PrintController = new System.Drawing.Printing.StandardPrintController()
+            PrintController = new StandardPrintController()
         };
 
         doc.PrinterSettings.PrinterName = printerName.Trim();
@@ -295,8 +295,8 @@ public static class WindowsRawPrinter
         // and any width under about 45.7 mm is raised to 180; text that does not fit in the fixed
         // 2200 height continues on a new page.
         var pageWidth = Math.Max(180, (int)Math.Round(paperWidthMm / 25.4 * 100.0));
-        doc.DefaultPageSettings.Margins = new System.Drawing.Printing.Margins(8, 8, 8, 8);
-        doc.DefaultPageSettings.PaperSize = new System.Drawing.Printing.PaperSize("Telterel", pageWidth, 2200);
+        doc.DefaultPageSettings.Margins = new Margins(8, 8, 8, 8);
+        doc.DefaultPageSettings.PaperSize = new PaperSize("Telterel", pageWidth, 2200);
 
         // CRLF and lone CR become LF before splitting, so every line-ending style yields the same
         // lines.
@@ -306,7 +306,7 @@ public static class WindowsRawPrinter
         // page resumes at the first line not yet drawn.
         var lineIndex = 0;
 
-        using var font = new System.Drawing.Font("Consolas", 8.5f, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point);
+        using var font = new Font("Consolas", 8.5f, FontStyle.Regular, GraphicsUnit.Point);
 
         doc.PrintPage += (_, args) =>
         {
@@ -381,7 +381,7 @@ public static class WindowsRawPrinter
         payload.AddRange(Encoding.ASCII.GetBytes($"{DateTime.Now:dd/MM/yyyy HH:mm}\n"));
         payload.AddRange(Encoding.ASCII.GetBytes("--------------------------------\n"));
         payload.AddRange(Encoding.ASCII.GetBytes("OK!\n\n\n"));
-        payload.AddRange(new byte[] { 0x1D, 0x56, 0x00 });
+        payload.AddRange(PaperCutCommand);
         return payload;
     }
 

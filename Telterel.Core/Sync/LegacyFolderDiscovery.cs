@@ -76,7 +76,6 @@ public static class LegacyFolderDiscovery
         var best = Directory.GetFiles(legacyRoot, "????.mdb")
             .Select(Path.GetFileName)
             .Where(name => name is not null && int.TryParse(name.AsSpan(0, 4), out _))
-            .ToList()
             .OrderByDescending(name => name, StringComparer.Ordinal) // Mayor año = más reciente.
             .FirstOrDefault();
 

@@ -28,8 +28,8 @@ public static class LegacyRollbackMapping
         // A trailing Z yields a UTC value that is moved to the machine's local zone, while text
         // without a zone keeps its clock time. For example, 10:30Z on a UTC+1 machine gives Hora
         // 11:30.
-        var utc = DateTime.Parse(fechaHoraUtc, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
-        var local = utc.Kind == DateTimeKind.Utc ? utc.ToLocalTime() : utc;
+        var parsed = DateTime.Parse(fechaHoraUtc, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+        var local = parsed.Kind == DateTimeKind.Utc ? parsed.ToLocalTime() : parsed;
         return (local.Date, local.ToString("HH:mm", CultureInfo.InvariantCulture));
     }
 
