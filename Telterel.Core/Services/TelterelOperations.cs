@@ -4,6 +4,7 @@
  * writes stamp actualizado_en and the till as origin, and voids stamp the ticket, so replication
  * sends them and the legacy import sees them as local edits. Each call opens its own connection.
  */
+using System.Data;
 using Dapper;
 using Telterel.Core.Configuration;
 using Telterel.Core.Data;
@@ -312,7 +313,7 @@ public sealed class TelterelOperations(SqliteConnectionFactory factory, EscPosTi
     }
 
     private static Task<long> ProximaSecuenciaAsync(
-        System.Data.IDbConnection connection, int cajaId, CancellationToken ct, System.Data.IDbTransaction? tx = null) =>
+        IDbConnection connection, int cajaId, CancellationToken ct, IDbTransaction? tx = null) =>
         connection.ExecuteScalarAsync<long>(new CommandDefinition(
             "SELECT COALESCE(MAX(secuencia_local), 0) + 1 FROM ticket WHERE caja_id = @cajaId;",
             new { cajaId }, tx, cancellationToken: ct));
@@ -322,7 +323,7 @@ public sealed class TelterelOperations(SqliteConnectionFactory factory, EscPosTi
     /// default one. Only "false" in impresora.cortar_papel turns the cut off.
     /// </summary>
     private static async Task<TicketPrintOptions> LeerOpcionesImpresionAsync(
-        System.Data.IDbConnection connection, System.Data.IDbTransaction tx, CancellationToken ct)
+        IDbConnection connection, IDbTransaction tx, CancellationToken ct)
     {
         var config = (await connection.QueryAsync<(string Clave, string Valor)>(new CommandDefinition(
                 "SELECT clave, valor FROM config WHERE clave IN (@encabezado, @pie, @cortar);",
